@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -32,6 +33,25 @@ namespace CalraNix.Tests
             return service;
         }
 
+        // Mono closes the listener a moment after Stop() returns.
+        private static bool Stop(Service1 service, int port)
+        {
+            service.Stop();
+            Thread.Sleep(500);
+            try
+            {
+                using (TcpClient client = new TcpClient())
+                {
+                    client.Connect(IPAddress.Loopback, port);
+                }
+            }
+            catch (SocketException)
+            {
+                return true;
+            }
+            return false;
+        }
+
         private static NetworkStream Connect(int port)
         {
             for (int attempt = 0; ; attempt++)
@@ -50,21 +70,15 @@ namespace CalraNix.Tests
             }
         }
 
-        private static void Send(NetworkStream stream, string address, byte version = 1)
+        private static void Send(NetworkStream stream, string address)
         {
-            byte[] request = Encoding.ASCII.GetBytes(address);
-            stream.WriteByte(version);
-            stream.WriteByte((byte)request.Length);
+            byte[] request = new byte[] { 1, (byte)address.Length }.Concat(Encoding.ASCII.GetBytes(address)).ToArray();
             stream.Write(request, 0, request.Length);
         }
 
         private static string Receive(NetworkStream stream)
         {
             int length = stream.ReadByte();
-            if (length < 0)
-            {
-                return null;
-            }
             byte[] reply = new byte[length];
             for (int read = 0; read < length; )
             {
@@ -73,9 +87,9 @@ namespace CalraNix.Tests
             return Encoding.UTF8.GetString(reply);
         }
 
-        private static string Ask(NetworkStream stream, string address, byte version = 1)
+        private static string Ask(NetworkStream stream, string address)
         {
-            Send(stream, address, version);
+            Send(stream, address);
             return Receive(stream);
         }
 
@@ -87,13 +101,13 @@ namespace CalraNix.Tests
             {
                 NetworkStream stream = Connect(5000);
                 Assert.Equal("{\"status\":500,\"message\":\"Not a valid IP address\"}", Ask(stream, "not-an-ip"));
-                Assert.Null(Ask(stream, "192.0.2.10", 2));
+                stream.WriteByte(2);
+                Assert.Equal(-1, stream.ReadByte());
             }
             finally
             {
-                service.Stop();
+                Assert.True(Stop(service, 5000));
             }
-            Assert.Throws<SocketException>(() => new TcpClient().Connect(IPAddress.Loopback, 5000));
         }
 
         [Fact]
@@ -114,7 +128,7 @@ namespace CalraNix.Tests
             }
             finally
             {
-                service.Stop();
+                Stop(service, 5000);
             }
         }
 
@@ -133,7 +147,7 @@ namespace CalraNix.Tests
             }
             finally
             {
-                service.Stop();
+                Stop(service, 5001);
                 ((log4net.Repository.Hierarchy.Logger)LogManager.GetLogger("com.pridefen").Logger).Level = null;
             }
         }
@@ -148,7 +162,7 @@ namespace CalraNix.Tests
             }
             finally
             {
-                service.Stop();
+                Stop(service, 5000);
             }
         }
 
@@ -173,7 +187,7 @@ namespace CalraNix.Tests
             }
             finally
             {
-                service.Stop();
+                Stop(service, 5000);
             }
         }
     }
