@@ -135,6 +135,7 @@ namespace CalraNix.Tests
         [Fact]
         public void PortNumberMovesTheListenerAndDebugTurnsOnDebugLogging()
         {
+            log4net.Repository.Hierarchy.Logger pridefen = (log4net.Repository.Hierarchy.Logger)LogManager.GetLogger("com.pridefen").Logger;
             Service1 service = Start(key =>
             {
                 key.SetValue("PortNumber", 5001, RegistryValueKind.DWord);
@@ -143,12 +144,12 @@ namespace CalraNix.Tests
             try
             {
                 Assert.NotNull(Ask(Connect(5001), "not-an-ip"));
-                Assert.Equal(log4net.Core.Level.Debug, ((log4net.Repository.Hierarchy.Logger)LogManager.GetLogger("com.pridefen").Logger).Level);
+                Assert.Equal(log4net.Core.Level.Debug, pridefen.Level);
             }
             finally
             {
                 Stop(service, 5001);
-                ((log4net.Repository.Hierarchy.Logger)LogManager.GetLogger("com.pridefen").Logger).Level = null;
+                pridefen.Level = null;
             }
         }
 

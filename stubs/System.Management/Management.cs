@@ -11,7 +11,6 @@ namespace System.Management
     {
         private string path;
 
-        internal bool known;
         internal string userName;
 
         public ManagementScope(string path)
@@ -30,7 +29,6 @@ namespace System.Management
                     string[] fields = line.Trim().Split(new char[] { ' ', '\t' }, 2, StringSplitOptions.RemoveEmptyEntries);
                     if (fields.Length > 0 && fields[0] == host)
                     {
-                        known = true;
                         userName = fields.Length > 1 ? fields[1].Trim() : null;
                         return;
                     }
@@ -64,7 +62,7 @@ namespace System.Management
         public ManagementObjectCollection Get()
         {
             ArrayList found = new ArrayList();
-            if (scope.known && query.queryString.IndexOf("FROM Win32_ComputerSystem", StringComparison.OrdinalIgnoreCase) >= 0)
+            if (query.queryString.IndexOf("FROM Win32_ComputerSystem", StringComparison.OrdinalIgnoreCase) >= 0)
             {
                 ManagementObject computer = new ManagementObject();
                 computer.properties["UserName"] = scope.userName;
