@@ -18,6 +18,7 @@ namespace CalraNix
         private int protocolVersion = 1;
         private int streamReadTimeout = 120000;
         private int backlog = 30;
+        private volatile bool stopping = false;
 
         private TcpListener listener;
 
@@ -68,7 +69,7 @@ namespace CalraNix
 
                 while (true)
                 {
-                    while (threads <= 0)
+                    while (threads <= 0 && !stopping)
                     {
                         Thread.Sleep(1000);
                     }
@@ -88,6 +89,7 @@ namespace CalraNix
 
         public void stop()
         {
+            stopping = true;
             Interlocked.Exchange(ref threads, 0);
             if (null != listener)
             {
@@ -195,19 +197,27 @@ namespace CalraNix
                 ObjectQuery query = new ObjectQuery(
                     "SELECT UserName FROM Win32_ComputerSystem");
 
-                ManagementObjectSearcher searcher = new ManagementObjectSearcher(scope, query);
-                ManagementObjectCollection queryCollection = searcher.Get();
-
-                if (1 == queryCollection.Count)
+                using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(scope, query))
+                using (ManagementObjectCollection queryCollection = searcher.Get())
                 {
-                    foreach (ManagementObject m in queryCollection)
+                    if (1 == queryCollection.Count)
                     {
-                        response = new Response { status = 200, message = m["UserName"].ToString() };
+                        foreach (ManagementObject m in queryCollection)
+                        {
+                            using (m)
+                            {
+                                if (null == m["UserName"])
+                                {
+                                    throw new ApplicationException("No user logged on at that address");
+                                }
+                                response = new Response { status = 200, message = m["UserName"].ToString() };
+                            }
+                        }
                     }
-                }
-                else
-                {
-                    throw new ApplicationException(queryCollection.Count.ToString() + " users at that address");
+                    else
+                    {
+                        throw new ApplicationException(queryCollection.Count.ToString() + " users at that address");
+                    }
                 }
 
             }
@@ -215,6 +225,11 @@ namespace CalraNix
             {
                 logger.DebugFormat("Mapping failed: {0}", e.Message);
                 response = new Response { status = 500, message = e.Message };
+                // The reply's length is sent in one byte: shorten a long message until the reply fits
+                while (Encoding.UTF8.GetByteCount(new JavaScriptSerializer().Serialize(response)) > byte.MaxValue)
+                {
+                    response.message = response.message.Substring(0, response.message.Length - 1);
+                }
             }
             JavaScriptSerializer serializer = new JavaScriptSerializer();
 

@@ -122,7 +122,7 @@ namespace CalraNix.Tests
                 NetworkStream stream = Connect(5000);
                 Assert.Equal("{\"status\":200,\"message\":\"PRIDEFEN\\\\alice\"}", Ask(stream, "192.0.2.10"));
                 Assert.Equal("{\"status\":200,\"message\":\"PRIDEFEN\\\\bob\"}", Ask(stream, "192.0.2.11"));
-                Assert.StartsWith("{\"status\":500,", Ask(stream, "192.0.2.12"));
+                Assert.Equal("{\"status\":500,\"message\":\"No user logged on at that address\"}", Ask(stream, "192.0.2.12"));
                 Assert.StartsWith("{\"status\":500,", Ask(stream, "192.0.2.13"));
                 stream.Close();
             }

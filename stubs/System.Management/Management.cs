@@ -48,7 +48,7 @@ namespace System.Management
         }
     }
 
-    public class ManagementObjectSearcher
+    public class ManagementObjectSearcher : IDisposable
     {
         private ManagementScope scope;
         private ObjectQuery query;
@@ -70,9 +70,14 @@ namespace System.Management
             }
             return new ManagementObjectCollection(found);
         }
+
+        // The stand-in holds no WMI handles, so there is nothing to release.
+        public void Dispose()
+        {
+        }
     }
 
-    public class ManagementObjectCollection : IEnumerable
+    public class ManagementObjectCollection : IEnumerable, IDisposable
     {
         private ArrayList objects;
 
@@ -90,15 +95,23 @@ namespace System.Management
         {
             return objects.GetEnumerator();
         }
+
+        public void Dispose()
+        {
+        }
     }
 
-    public class ManagementObject
+    public class ManagementObject : IDisposable
     {
         internal Hashtable properties = new Hashtable();
 
         public object this[string propertyName]
         {
             get { return properties[propertyName]; }
+        }
+
+        public void Dispose()
+        {
         }
     }
 }
