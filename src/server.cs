@@ -26,7 +26,7 @@ namespace CalraNix
         {
             int portNumber = 5000;
 
-            server.logger.Info("Server starting...");
+            logger.Info("Server starting...");
 
             try
             {
@@ -51,7 +51,7 @@ namespace CalraNix
                     // The presence of the Debug value, any type, activates debug logging
                     if (null != config.GetValue("Debug"))
                     {
-                        ((log4net.Repository.Hierarchy.Logger)server.logger.Logger).Level = log4net.Core.Level.Debug;
+                        ((log4net.Repository.Hierarchy.Logger)logger.Logger).Level = log4net.Core.Level.Debug;
                     }
                     config.Close();
                 }
@@ -75,7 +75,7 @@ namespace CalraNix
                     }
 
                     TcpClient client = listener.AcceptTcpClient();
-                    server.logger.Debug("New connection received");
+                    logger.Debug("New connection received");
                     // Lock just this connection into one thread
                     Interlocked.Decrement(ref threads);
                     ThreadPool.QueueUserWorkItem(addressLookup,client);
