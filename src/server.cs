@@ -127,7 +127,7 @@ namespace CalraNix
                         throw new ApplicationException(String.Format("Received version {0}, but only support <= {1}", protocol, protocolVersion));
                     }
 
-                    int bytesRemaining = Convert.ToInt32(stream.ReadByte());
+                    int bytesRemaining = stream.ReadByte();
                     // Zero size, client has closed
                     if (0 == bytesRemaining)
                     {
