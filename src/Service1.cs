@@ -27,8 +27,7 @@ namespace CalraNix
             try
             {
                 theServer = new server();
-                ThreadStart ts = new ThreadStart(theServer.start);
-                serverThread = new Thread(ts);
+                serverThread = new Thread(theServer.start);
                 serverThread.Start();
             }
             catch(Exception e)
