@@ -181,6 +181,7 @@ namespace CalraNix
 
         private string identifyUser(string ip)
         {
+            JavaScriptSerializer serializer = new JavaScriptSerializer();
             Response response = new Response { status = 500, message = "The impossible just happened" };
             try
             {
@@ -226,13 +227,11 @@ namespace CalraNix
                 logger.DebugFormat("Mapping failed: {0}", e.Message);
                 response = new Response { status = 500, message = e.Message };
                 // The reply's length is sent in one byte: shorten a long message until the reply fits
-                while (Encoding.UTF8.GetByteCount(new JavaScriptSerializer().Serialize(response)) > byte.MaxValue)
+                while (Encoding.UTF8.GetByteCount(serializer.Serialize(response)) > byte.MaxValue)
                 {
                     response.message = response.message.Substring(0, response.message.Length - 1);
                 }
             }
-            JavaScriptSerializer serializer = new JavaScriptSerializer();
-
             return serializer.Serialize(response);
         }
     }
